@@ -78,16 +78,22 @@ namespace PdbLoginCommon.Tests
         [Fact]
         public void FeatureSwitchesAndFlagsShareTheirColumns()
         {
-            var account = new PdbUserAccountBasic();
-            Assert.False(account.HideAssetTree);
+            // Each switch owns one bit, in this order.
+            string[] switches = { "OnlyOwnJobs", "HideAssetTree", "HideAddressBook", "RestrictJobProperties", "RestrictToRegion", "IsViewerAccount", "EnableCompliance" };
+            for (int bit = 0; bit < switches.Length; bit++)
+            {
+                var single = new PdbUserAccountBasic();
+                typeof(PdbUserAccountBasic).GetProperty(switches[bit]).SetValue(single, true);
+                Assert.Equal(1 << bit, single.FeatureMask);
+                foreach (string name in switches)
+                    Assert.Equal(name == switches[bit], (bool)typeof(PdbUserAccountBasic).GetProperty(name).GetValue(single));
+            }
 
+            var account = new PdbUserAccountBasic();
             account.OnlyOwnJobs = true;
             account.EnableCompliance = true;
-            account.IsViewerAccount = true;
             account.OnlyOwnJobs = false;
-            Assert.Equal(64 | 32, account.FeatureMask);
-            Assert.True(account.EnableCompliance);
-            Assert.False(account.RestrictToRegion);
+            Assert.Equal(64, account.FeatureMask);
 
             account.UserMustChangePassword = true;
             account.UserCannotChangePassword = false;

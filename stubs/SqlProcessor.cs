@@ -84,10 +84,11 @@ namespace CmnDatabaseExt
             for (int i = 0; i < columns.Length; i++)
                 source[CheckColumn(table, columns[i])] = values[i];
 
+            // The ON column is one of the value table's, so it was checked above.
             string key = merge.Groups["key"].Value;
             object keyValue = source[key];
             List<Dictionary<string, object>> rows = Rows(table);
-            Dictionary<string, object> row = rows.FirstOrDefault(r => SameValue(r[CheckColumn(table, key)], keyValue));
+            Dictionary<string, object> row = rows.FirstOrDefault(r => SameValue(r[key], keyValue));
             if (row == null)
             {
                 row = m_Columns[table].ToDictionary(c => c, c => (object)null, StringComparer.OrdinalIgnoreCase);

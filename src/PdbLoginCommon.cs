@@ -84,9 +84,9 @@ namespace PdbLoginCommon
                 {
                     // The second argument is true only above 19 chars, the most that fits when
                     // encoded as Unicode, per the limits above.
-                    if (value.Length > 40)
-                        value = value.Substring(0, 40);   // no more than the max, to prevent too-long encoding
-                    FullName = Rsa_EncryptString(value, value.Length > 19);
+                    if (value.Length > MAX_FULLNAME_ASCII_ENCRYPTED_LEN)
+                        value = value.Substring(0, MAX_FULLNAME_ASCII_ENCRYPTED_LEN);   // no more than the max, to prevent too-long encoding
+                    FullName = Rsa_EncryptString(value, value.Length > MAX_FULLNAME_UNICODE_ENCRYPTED_LEN);
                 }
             }
         }
@@ -109,9 +109,9 @@ namespace PdbLoginCommon
                     Description = null;
                 else
                 {
-                    if (value.Length > 40)
-                        value = value.Substring(0, 40);   // no more than the max, to prevent too-long encoding
-                    Description = Rsa_EncryptString(value, value.Length > 19);
+                    if (value.Length > MAX_DESCRIPTION_ASCII_ENCRYPTED_LEN)
+                        value = value.Substring(0, MAX_DESCRIPTION_ASCII_ENCRYPTED_LEN);   // no more than the max, to prevent too-long encoding
+                    Description = Rsa_EncryptString(value, value.Length > MAX_DESCRIPTION_UNICODE_ENCRYPTED_LEN);
                 }
             }
         }

@@ -102,14 +102,14 @@ namespace PdbLoginCommon
 
             // Data-contract deserialization writes the field directly and skips the length check
             // in Raw, so arrays shorter than four bytes are guarded here.
-            int val = m_HashValue.Length == 0 ? 0 : m_HashValue[0];
-            byte m2 = m_HashValue.Length <= 1 ? (byte)0 : m_HashValue[1];
-            byte m3 = m_HashValue.Length <= 2 ? (byte)0 : m_HashValue[2];
-            byte m4 = m_HashValue.Length <= 3 ? (byte)0 : m_HashValue[3];
+            int byte1 = m_HashValue.Length == 0 ? 0 : m_HashValue[0];
+            byte byte2 = m_HashValue.Length <= 1 ? (byte)0 : m_HashValue[1];
+            byte byte3 = m_HashValue.Length <= 2 ? (byte)0 : m_HashValue[2];
+            byte byte4 = m_HashValue.Length <= 3 ? (byte)0 : m_HashValue[3];
 
             // Only the first four bytes count, lowest first: bytes 01 02 03 04 give 0x04030201. A
             // fourth byte of 0x80 or more makes the result negative.
-            return val | (m2 << 8) | (m3 << 16) | (m4 << 24);
+            return byte1 | (byte2 << 8) | (byte3 << 16) | (byte4 << 24);
         }
 
         public override bool Equals(object other)

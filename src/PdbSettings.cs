@@ -360,15 +360,15 @@ SELECT 0;
 			RandomNumberGenerator rng = RandomNumberGenerator.Create();
 			// 20 random bytes give a 20-character identifier with 5 bits of randomness per
 			// character, 100 bits in all.
-			byte[] generateRandomBytes = new byte[20];
+			byte[] randomBytes = new byte[20];
 
-			rng.GetBytes(generateRandomBytes);
+			rng.GetBytes(randomBytes);
 
-			StringBuilder sb = new StringBuilder(generateRandomBytes.Length);
+			StringBuilder sb = new StringBuilder(randomBytes.Length);
 
-			for(int i = 0; i < generateRandomBytes.Length; i++)
+			for(int i = 0; i < randomBytes.Length; i++)
 			{
-				sb.Append(allowedChars[generateRandomBytes[i] % 32]);
+				sb.Append(allowedChars[randomBytes[i] % 32]);
 			}
 
 			return sb.ToString();
